@@ -26,8 +26,7 @@ namespace Microsoft.VisualStudio.ProjectSystem
                 properties[property.Name.LocalName] = property.Value;
             }
             var rules = project.Descendants().Where(e => e.Name.LocalName == "PropertyPageSchema")
-                .SelectMany(item => item.Attribute("Include").Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-                .Select(path => (IProjectSchemaNode)XamlServices.Load(Path.Combine(directory, path.Trim().Replace('\\', Path.DirectorySeparatorChar))))
+                .Select(item => (IProjectSchemaNode)XamlServices.Load(Path.Combine(directory, item.Attribute("Include").Value)))
                 .SelectMany(schema => schema.GetSchemaObjects(typeof(Rule)).Cast<Rule>());
             Services = new ConfiguredProjectServices(properties, rules.ToList());
         }
