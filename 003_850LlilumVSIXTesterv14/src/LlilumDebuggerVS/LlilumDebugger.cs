@@ -111,7 +111,7 @@ namespace LlilumApplication
         {
         }
 
-        internal LlilumDebugger(ConfiguredProject configuredProject, IImmutableDictionary<string, IPropertyPagesCatalog> catalogs) : this(configuredProject, catalogs, "Project", (string)null, (string)null, (string)null)
+        internal LlilumDebugger(ConfiguredProject configuredProject, IImmutableDictionary<string, IPropertyPagesCatalog> catalogs) : this(configuredProject, catalogs, "Project", null, null, null)
         {
         }
 

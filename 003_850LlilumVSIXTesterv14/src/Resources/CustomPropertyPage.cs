@@ -37,7 +37,7 @@ namespace LlilumApplication
             string file,
             string itemType,
             string itemName)
-            : this(GetRule((catalogs).GetValueOrDefault(context), file, itemType, itemName))
+            : this(GetRule(catalogs.GetValueOrDefault(context), file, itemType, itemName))
         {
             if (configuredProject == null)
             {
