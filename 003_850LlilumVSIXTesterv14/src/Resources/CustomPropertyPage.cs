@@ -106,11 +106,11 @@ namespace LlilumApplication
                     return null;
                 }
 
-                Microsoft.VisualStudio.ProjectSystem.Properties.IEvaluatedProperty value = (Microsoft.VisualStudio.ProjectSystem.Properties.IEvaluatedProperty)rule.GetProperty("SomeProperty");
+                Microsoft.VisualStudio.ProjectSystem.Properties.IEvaluatedProperty value = (Microsoft.VisualStudio.ProjectSystem.Properties.IEvaluatedProperty)rule.GetProperty(SomePropertyProperty);
                 if ((value == null) && (GeneratedFallbackRule != null))
                 {
                     rule = GeneratedFallbackRule;
-                    value = (Microsoft.VisualStudio.ProjectSystem.Properties.IEvaluatedProperty)rule.GetProperty("SomeProperty");
+                    value = (Microsoft.VisualStudio.ProjectSystem.Properties.IEvaluatedProperty)rule.GetProperty(SomePropertyProperty);
                 }
                 return value;
             }
